@@ -45,8 +45,9 @@ public class ProgramTests
         while (sources.Count < 2 && session.Next() is var line)
         {
             if (line.GetProperty("type").GetString() != "audio_frame") continue;
-            sources.Add(line.GetProperty("source").GetString()!);
-            if (line.GetProperty("source").GetString() == "system") lastSystem = line.GetProperty("sequence").GetInt64();
+            var source = line.GetProperty("source").GetString()!;
+            sources.Add(source);
+            if (source == "system") lastSystem = line.GetProperty("sequence").GetInt64();
         }
 
         session.Send("""{"type":"pause"}""");
