@@ -5,9 +5,7 @@
  * serializes every console write. A generation counter, bumped on each Stop, lets the writer and
  * the device-stop handlers ignore anything from inputs that have since been replaced.
  */
-using System.Collections.Concurrent;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
