@@ -6,6 +6,7 @@
  * the device-stop handlers ignore anything from inputs that have since been replaced.
  */
 using System.Text.Json;
+using System.Threading.Channels;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
@@ -93,10 +94,10 @@ internal sealed class Capture : IDisposable
     /// is discarded, so capture callbacks never block and the lost audio shows up as gaps in the
     /// sequence numbers.
     /// </summary>
-    private readonly System.Threading.Channels.Channel<AudioPacket> frames = System.Threading.Channels.Channel.CreateBounded<AudioPacket>(new System.Threading.Channels.BoundedChannelOptions(24)
+    private readonly Channel<AudioPacket> frames = Channel.CreateBounded<AudioPacket>(new BoundedChannelOptions(24)
     {
         SingleReader = true,
-        FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest
+        FullMode = BoundedChannelFullMode.DropOldest
     });
     private readonly object outputLock = new();
     private readonly List<WasapiCapture> inputs = new();
